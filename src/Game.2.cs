@@ -214,6 +214,15 @@ public class Game : MonoBehaviour
     static Vector3 W(float x, float y) => new Vector3((x - CX) / PxPerUnit, (CY - y) / PxPerUnit, 0f);
 
     // ======================================================== lifecycle
+    /// <summary>
+    /// The start: no scene holds the game, so it makes its own object once the player has loaded.
+    /// </summary>
+    [RuntimeInitializeOnLoadMethod]
+    static void Boot()
+    {
+        new GameObject("Game").AddComponent<Game>();
+    }
+
     void Awake()
     {
         Application.runInBackground = true;
