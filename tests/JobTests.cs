@@ -165,7 +165,7 @@ public class JobTests
         run.Frames();
         Assert.False(run.Get<bool>("playerAlive"));
         Assert.Equal(1f, pad.lowFrequencyMotor);
-        run.Frames(121);
+        run.Frames(120);
         Assert.Equal(0f, pad.lowFrequencyMotor);
         Assert.Equal(1, run.Get<int>("extraLives"));
         Assert.Equal(swarmers + 1, run.Ents.Count(e => e.kind == Kind.Swarmer));

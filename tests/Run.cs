@@ -58,6 +58,12 @@ class Run
     public void Play()
     {
         Press(Keys.enterKey);
+        foreach (Ent e in Ents)
+        {
+            if (e.kind != Kind.Swarmer) e.dead = true;
+            e.x = 960;
+            e.y = 640;
+        }
         for (int i = 0; !Get<bool>("playerAlive"); i++)
         {
             Assert.True(i < 60, "no game started");
@@ -65,13 +71,6 @@ class Run
         }
         Set("alarm4", -1);
         Set("deadFlag", true);
-        foreach (Ent e in Ents)
-        {
-            if (e.kind != Kind.Swarmer) e.dead = true;
-            e.x = 960;
-            e.y = 640;
-        }
-        Frames();
     }
 
     public float PlayerX => Get<float>("playerX");
