@@ -14,12 +14,11 @@ namespace UnityEngine
     public sealed class AudioClip : Audio.AudioResource
     {
         float[] data;
+        int channels;
         public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
+            => new AudioClip { name = name, samples = lengthSamples, channels = channels, data = new float[lengthSamples * channels] };
 
         public bool SetData(float[] data, int offsetSamples)
         {
