@@ -1,8 +1,8 @@
 // Stand-in for the Unity player, which can't be had here: it starts the game and runs its frames,
 // 60 a second, until the game quits. Standard input is the keyboard: each line is one frame, its
 // words the keys held (a Keyboard property less "Key", such as w, upArrow, enter or f11); a word
-// of one letter or digit also types it. Standard output is the screen: the frame's label texts,
-// joined by " | ", whenever they change.
+// of one letter or digit also types it. Standard output is the screen: the frame's label texts in
+// the order they stand, top to bottom, then left to right, joined by " | ", whenever they change.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -38,7 +38,8 @@ for (long frame = 1; ; frame++)
     double now = clock.Elapsed.TotalSeconds;
     bool running = Engine.Frame((float)(now - last));
     last = now;
-    string text = string.Join(" | ", GUI.labels);
+    string text = string.Join(" | ", Enumerable.Range(0, GUI.labels.Count)
+        .OrderBy(i => GUI.places[i].y).ThenBy(i => GUI.places[i].x).Select(i => GUI.labels[i]));
     if (text != shown) Console.WriteLine(shown = text);
     if (!running) break;
     Thread.Sleep((int)Math.Max(0, frame * 1000 / 60 - clock.ElapsedMilliseconds));

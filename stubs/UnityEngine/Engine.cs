@@ -42,6 +42,7 @@ namespace UnityEngine
             InputSystem.InputSystem.Update();
             Send("Update");
             GUI.labels.Clear();
+            GUI.places.Clear();
             Event.current = new Event { type = EventType.Repaint };
             Send("OnGUI");
             Event.current = null;

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's immediate-mode GUI, which can't be had here: labels are
-// recorded as the screen's text; textures are drawn nowhere.
+// recorded as the screen's text, each with where it stands; textures are drawn nowhere.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -13,10 +13,18 @@ namespace UnityEngine
     {
         /// <summary>The texts of this frame's labels, in drawn order.</summary>
         public static readonly List<string> labels = new List<string>();
+        /// <summary>Where each of labels stands: its rect's vertical middle, and across, the edge
+        /// or middle that the style's alignment gives.</summary>
+        public static readonly List<Vector2> places = new List<Vector2>();
         public static Color color = Color.white;
         public static GUISkin skin { get; } = new GUISkin();
 
-        public static void Label(Rect position, string text, GUIStyle style) => labels.Add(text);
+        public static void Label(Rect position, string text, GUIStyle style)
+        {
+            labels.Add(text);
+            float across = style.alignment == TextAnchor.MiddleLeft ? 0f : style.alignment == TextAnchor.MiddleCenter ? 0.5f : 1f;
+            places.Add(new Vector2(position.x + position.width * across, position.y + position.height / 2));
+        }
 
         public static void DrawTexture(Rect position, Texture image)
         {
