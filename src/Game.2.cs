@@ -697,9 +697,9 @@ public class Game : MonoBehaviour
                 e.sr.sprite = Art.Splitter; e.visH = 26; e.a0 = 1; e.a1 = 1; e.a2 = IRange(400, 700); break;
             case Kind.Mini:
                 e.sr.sprite = Art.Mini; e.visH = 36; e.spawnAnim = 24; e.active = false; e.a0 = 1; e.a1 = 1; e.a2 = IRange(120, 360);
-                // A mini split off at a splitter's position may overlap a wall; the clamp pulls
-                // its box clear of the walls.
-                if (WallAt(KindBox(k).At(e.x, e.y)))
+                // A mini split off at or beside a splitter may overlap a wall or land beyond it;
+                // the clamp pulls its box inside the walls.
+                if (e.x < 38 || e.x > 986 || e.y < 96 || e.y > 674)
                 {
                     e.x = Mathf.Clamp(e.x, 38, 986); e.y = Mathf.Clamp(e.y, 96, 674);
                 }
@@ -1403,7 +1403,8 @@ public class Game : MonoBehaviour
         }
         else if (goState == 2)
         {
-            if (eBack && initials.Length > 0) initials = initials.Substring(0, initials.Length - 1);
+            // Backspace also stops the wait to save, so the score waits for a new third character.
+            if (eBack && initials.Length > 0) { initials = initials.Substring(0, initials.Length - 1); initialsWait = -1; }
             int v = GameInput.MenuStickVertical();
             if (menuCool == 0 && v != 0)
             {

@@ -107,6 +107,12 @@ public class RuleTests
         run.Frames(10);
         Assert.True(bolt.dead);
         Assert.Equal(1300, run.Get<int>("points"));
+
+        // Beside the top wall the outer mini lands inside it, not beyond.
+        run.Set("playerY", 88f);
+        run.Add(Kind.Splitter, x, 88);
+        run.Frames(10);
+        Assert.Equal(new[] { 96f, 136f }, run.Ents.Where(e => e.kind == Kind.Mini && e.y < 200).Select(e => e.y).OrderBy(v => v));
     }
 
     [Fact]
@@ -186,6 +192,11 @@ public class RuleTests
         Assert.Equal("BAC", run.Get<string>("initials"));
         run.Press(Run.Keys.backspaceKey);
         Assert.Equal("BA", run.Get<string>("initials"));
+        // Backspace after the third character waits for the next one before saving.
+        run.Frames(30);
+        Run.Keys.Type('e');
+        run.Frames(31);
+        Assert.Equal("BAE", run.Get<string[]>("hsNames")[run.Get<int>("goPlace")]);
     }
 
     [Fact]
