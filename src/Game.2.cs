@@ -532,9 +532,10 @@ public class Game : MonoBehaviour
 
         // The wave is over once no swarmer, sniper or mini is left; brutes, hives, splitters,
         // pylons and crystals need not die. wave > 0 stops this firing before the first wave. The
-        // other tests stop it restarting during a clear, a transition or a death. Setting deadFlag
-        // freezes enemies and makes the player untouchable until the next respawn.
-        if (wave > 0 && !AnyClearable() && alarm5 < 0 && !transition && !redoWave && alarm2 < 0 && deathTimer < 0)
+        // other tests stop it restarting during a clear, a transition, a death or the player's
+        // return. Setting deadFlag freezes enemies and makes the player untouchable until the next
+        // respawn.
+        if (wave > 0 && !AnyClearable() && alarm5 < 0 && !transition && !redoWave && alarm2 < 0 && deathTimer < 0 && alarm3 < 0 && alarm4 < 0)
         {
             alarm5 = 20;
             deadFlag = true;

@@ -172,6 +172,17 @@ public class JobTests
         Assert.Contains(run.Ents, e => e.x != 960);
         run.Frames(30);
         Assert.True(run.Get<bool>("playerAlive"));
+
+        // When the last swarmer falls while the player is down, the wave ends once the player is back.
+        run.Set("alarm4", -1);
+        run.Set("deadFlag", false);
+        run.Add(Kind.Bolt, run.PlayerX, run.PlayerY);
+        run.Frames();
+        foreach (Ent e in run.Ents) e.dead = true;
+        run.Frames(150);
+        Assert.Equal((true, false), (run.Get<bool>("playerAlive"), run.Get<bool>("transition")));
+        run.Frames(60);
+        Assert.True(run.Get<bool>("transition"));
     }
 
     [Fact]
