@@ -700,10 +700,7 @@ public class Game : MonoBehaviour
                 e.sr.sprite = Art.Mini; e.visH = 36; e.spawnAnim = 24; e.active = false; e.a0 = 1; e.a1 = 1; e.a2 = IRange(120, 360);
                 // A mini split off at or beside a splitter may overlap a wall or land beyond it;
                 // the clamp pulls its box inside the walls.
-                if (e.x < 38 || e.x > 986 || e.y < 96 || e.y > 674)
-                {
-                    e.x = Mathf.Clamp(e.x, 38, 986); e.y = Mathf.Clamp(e.y, 96, 674);
-                }
+                e.x = Mathf.Clamp(e.x, 38, 986); e.y = Mathf.Clamp(e.y, 96, 674);
                 break;
             case Kind.Pylon:
                 e.sr.sprite = Art.Pylons[pylonSprite]; e.visH = 32; e.a0 = 10; e.colorStep = 0; break;
