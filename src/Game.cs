@@ -299,13 +299,13 @@ public class Game : MonoBehaviour
     }
 
     /// <summary>
-    /// Scales the sprite to px room pixels tall, treating it as rect.height / 12 world units tall.
-    /// The 12 must match the pixels per unit the sprites use. Example: a 24-px sprite with px 32
-    /// counts as 2 units and gets scale 0.5, ending 1 unit (32 room px) tall.
+    /// Scales the sprite to px room pixels tall, treating it as rect.height / Art.PPU world units
+    /// tall. Example: a 24-px sprite with px 32 counts as 2 units and gets scale 0.5, ending 1 unit
+    /// (32 room px) tall.
     /// </summary>
     static void SetVisualHeight(Transform t, Sprite s, float px)
     {
-        float spriteUnits = s.rect.height / 12f;
+        float spriteUnits = s.rect.height / Art.PPU;
         float scale = px / PxPerUnit / spriteUnits;
         t.localScale = new Vector3(scale, scale, 1f);
     }
@@ -982,13 +982,13 @@ public class Game : MonoBehaviour
         var mv = GameInput.Move();
         float beforeX = playerX, beforeY = playerY;
         // Diagonals move 3 px on each axis, about 4.2 px in all.
-        if (mv.up) playerY -= 3;
-        if (mv.down) playerY += 3;
-        if (mv.right) playerX += 3;
-        if (mv.left) playerX -= 3;
+        if (mv.up) playerY -= WalkSpeed;
+        if (mv.down) playerY += WalkSpeed;
+        if (mv.right) playerX += WalkSpeed;
+        if (mv.left) playerX -= WalkSpeed;
         // Keeps the player box inside the inner wall edges: x 24-1000, y 88-680.
-        playerX = Mathf.Clamp(playerX, 16 - PlayerBox.l, 1008 - PlayerBox.r);
-        playerY = Mathf.Clamp(playerY, 72 - PlayerBox.t, 696 - PlayerBox.b);
+        playerX = Mathf.Clamp(playerX, WallLeft.r - PlayerBox.l, WallRight.l - PlayerBox.r);
+        playerY = Mathf.Clamp(playerY, WallTop.b - PlayerBox.t, WallBottom.t - PlayerBox.b);
         testDistance += Mathf.Sqrt((playerX - beforeX) * (playerX - beforeX) + (playerY - beforeY) * (playerY - beforeY)) / PxPerUnit;
 
         if (mv.left) playerSr.flipX = true;
@@ -1020,8 +1020,8 @@ public class Game : MonoBehaviour
         {
             Shot s = new Shot
             {
-                x = playerX + Lx(16, shootDir),
-                y = playerY + Ly(16, shootDir),
+                x = playerX + Lx(ShotOffset, shootDir),
+                y = playerY + Ly(ShotOffset, shootDir),
                 dir = shootDir
             };
             s.go = new GameObject("Shot");
@@ -1033,7 +1033,7 @@ public class Game : MonoBehaviour
             s.go.transform.rotation = Quaternion.Euler(0, 0, shootDir - 90f);
             s.go.transform.position = W(s.x, s.y);
             shots.Add(s);
-            shootCool = 10;
+            shootCool = ShootCool;
             testShots++;
             Sfx.Play(Sfx.Shoot, R(0.6f, 1.4f), 0.7f);
         }
@@ -1125,7 +1125,7 @@ public class Game : MonoBehaviour
             if (s.wait > 0)
             {
                 s.wait--;
-                if (s.wait == 0) { s.speed = 10; s.sr.enabled = true; }
+                if (s.wait == 0) { s.speed = ShotSpeed; s.sr.enabled = true; }
             }
             s.x += Lx(s.speed, s.dir);
             s.y += Ly(s.speed, s.dir);
@@ -1169,8 +1169,8 @@ public class Game : MonoBehaviour
                         // into a wall.
                         e.hp--; e.flash = 6;
                         Box bb = KindBox(e.kind);
-                        e.x = Mathf.Clamp(e.x + Lx(4, s.dir), 16 - bb.l, 1008 - bb.r);
-                        e.y = Mathf.Clamp(e.y + Ly(4, s.dir), 72 - bb.t, 696 - bb.b);
+                        e.x = Mathf.Clamp(e.x + Lx(4, s.dir), WallLeft.r - bb.l, WallRight.l - bb.r);
+                        e.y = Mathf.Clamp(e.y + Ly(4, s.dir), WallTop.b - bb.t, WallBottom.t - bb.b);
                         if (e.hp <= 0) Kill(e, s.dir);
                         else Sfx.Play(Sfx.Hit, 1f, 1f);
                         break;
@@ -1262,7 +1262,7 @@ public class Game : MonoBehaviour
     void AddPopup(int val, float x, float y)
     {
         if (x - 32 < 0) x += 32;
-        if (x + 32 > 1024) x -= 32;
+        if (x + 32 > RoomW) x -= 32;
         if (y < 64) y += 32;
         if (y > 704) y -= 32;
         popups.Add(new Popup { val = val, x = x, y = y, c1 = C(Choose(PopupColors)), c2 = C(Choose(PopupColors)) });
@@ -1609,10 +1609,10 @@ public class Game : MonoBehaviour
         // Screen points count up from the bottom, GUI from the top, so gy0 is flipped; room y and
         // GUI y then both grow downward.
         Vector3 a = cam.WorldToScreenPoint(W(0f, 0f));
-        Vector3 b = cam.WorldToScreenPoint(W(1024f, 768f));
+        Vector3 b = cam.WorldToScreenPoint(W(RoomW, RoomH));
         gx0 = a.x;
         gy0 = Screen.height - a.y;
-        gs = (b.x - a.x) / 1024f;
+        gs = (b.x - a.x) / RoomW;
     }
 
     void Text(float x, float y, string s, float scale, Color c, int halign /*0 left,1 center,2 right*/)
@@ -1707,14 +1707,14 @@ public class Game : MonoBehaviour
         float t = transitionT / 120f;
         for (int i = 0; i < 12; i++)
         {
-            float h = ((i / 12f) + t * 2f) % 1f * 768f / 2f;
+            float h = ((i / 12f) + t * 2f) % 1f * RoomH / 2f;
             Color c = C(BorderColors[(i + transitionT / 10) % BorderColors.Length]);
             c.a = 0.85f;
             GUI.color = c;
             // rectangle of thickness 10 in room units
-            float x0t = h * (1024f / 768f);
+            float x0t = h * RoomW / RoomH;
             float rx = gx0 + x0t * gs, ry = gy0 + h * gs;
-            float rw = (1024f - 2 * x0t) * gs, rh = (768f - 2 * h) * gs;
+            float rw = (RoomW - 2 * x0t) * gs, rh = (RoomH - 2 * h) * gs;
             float th = 10 * gs;
             if (rw > th * 2 && rh > th * 2)
             {
