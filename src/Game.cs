@@ -1372,7 +1372,7 @@ public class Game : MonoBehaviour
         {
             p.go.transform.position = W(p.x, p.y);
             Color col = p.c;
-            col.a = 1f - (float)p.life / (float)p.max;
+            col.a = 1f - (float)p.life / p.max;
             p.sr.color = col;
         }
     }
@@ -1525,7 +1525,7 @@ public class Game : MonoBehaviour
             move = new Vector2(playerX - threat.x, threat.y - playerY).normalized;
         GameInput.ScriptMove = move;
         GameInput.ScriptFire = near != null
-            ? (new Vector2(near.x - playerX, playerY - near.y)).normalized
+            ? new Vector2(near.x - playerX, playerY - near.y).normalized
             : Vector2.right;
     }
 
@@ -1730,7 +1730,6 @@ public class Game : MonoBehaviour
 
     void DrawMenu()
     {
-        float cx = CX, cy = CY;
         float hue = (Time.time * 0.15f) % 1f;
         Text(CX, 150, "BOTSTORM 3000", 9, Color.HSVToRGB(hue, 0.7f, 1f), 1);
         Text(CX, 215, "TWIN-STICK ARENA SHOOTER", 2.4f, new Color(0.7f, 0.7f, 0.9f), 1);
@@ -1749,8 +1748,8 @@ public class Game : MonoBehaviour
         string[] items = { "PLAY", "HIGHSCORES", "ARCADE FX " + (arcadeFx ? "ON" : "OFF"),
                            "FULLSCREEN " + (Screen.fullScreenMode != FullScreenMode.Windowed ? "ON" : "OFF"), "EXIT GAME" };
         for (int i = 0; i < items.Length; i++)
-            Text(cx - 128, cy + 16 + i * 48, items[i], 5, i == menuSel ? new Color(1f, 0.9f, 0.3f) : Color.white, 0);
-        Text(cx - 160, cy + 16 + menuSel * 48, ">", 5, new Color(1f, 0.9f, 0.3f), 1);
+            Text(CX - 128, CY + 16 + i * 48, items[i], 5, i == menuSel ? new Color(1f, 0.9f, 0.3f) : Color.white, 0);
+        Text(CX - 160, CY + 16 + menuSel * 48, ">", 5, new Color(1f, 0.9f, 0.3f), 1);
 
         Text(CX, 660, "MOVE  W A S D / LEFT STICK      FIRE  ARROWS / RIGHT STICK", 2.2f, new Color(0.5f, 1f, 1f), 1);
         string pad = GameInput.ControllerName();
