@@ -72,7 +72,7 @@ public class Game : MonoBehaviour
     int initialsWait = -1;
     char padLetter = 'A';
     bool deadFlag = true;
-    int alarm0 = -1, alarm2 = -1, alarm3 = -1, alarm4 = -1, alarm5 = -1, colorAlarm = 1, deathTimer = -1;
+    int firstWaveAlarm = -1, nextWaveAlarm = -1, spawnAlarm = -1, graceAlarm = -1, clearAlarm = -1, colorAlarm = 1, deathTimer = -1;
     int footAlarm = 10;
     int borderColor = 0xC0C0C0, scoreColor = 0xC0C0C0, waveColor1 = 255, waveColor2 = 255, pylonTint = 0x00FF00;
     readonly List<Ent> ents = new List<Ent>();
@@ -440,8 +440,8 @@ public class Game : MonoBehaviour
         deadFlag = true;
         transition = false;
         redoWave = false;
-        alarm0 = 1;
-        alarm2 = alarm3 = alarm4 = alarm5 = -1;
+        firstWaveAlarm = 1;
+        nextWaveAlarm = spawnAlarm = graceAlarm = clearAlarm = -1;
         deathTimer = -1;
         state = State.Playing;
         framesInGame = 0;
@@ -485,27 +485,27 @@ public class Game : MonoBehaviour
 
         // StartGame sets this to 1, so the first wave appears on the first step and the player 30
         // steps later.
-        if (Dec(ref alarm0)) { CreateNewWave(); alarm3 = 30; }
+        if (Dec(ref firstWaveAlarm)) { CreateNewWave(); spawnAlarm = 30; }
         if (Dec(ref colorAlarm)) ColorCycle();
-        // Wave clear sequence. alarm5 wipes the wave and starts a 120-step transition. alarm2 then
-        // builds the next wave, and alarm3 brings the player back 60 steps later. alarm4, set by
-        // SpawnPlayer, lifts deadFlag 30 steps after that.
-        if (Dec(ref alarm5))
+        // Wave clear sequence. clearAlarm wipes the wave and starts a 120-step transition.
+        // nextWaveAlarm then builds the next wave, and spawnAlarm brings the player back 60 steps
+        // later. graceAlarm, set by SpawnPlayer, lifts deadFlag 30 steps after that.
+        if (Dec(ref clearAlarm))
         {
             DestroyWave();
             transition = true;
             transitionT = 0;
-            alarm2 = 120;
+            nextWaveAlarm = 120;
             Sfx.Play(Sfx.WaveClear, 1f, 1f);
         }
-        if (Dec(ref alarm2))
+        if (Dec(ref nextWaveAlarm))
         {
             transition = false;
             CreateNewWave();
-            alarm3 = Fps;
+            spawnAlarm = Fps;
         }
-        if (Dec(ref alarm3)) SpawnPlayer();
-        if (Dec(ref alarm4)) deadFlag = false;
+        if (Dec(ref spawnAlarm)) SpawnPlayer();
+        if (Dec(ref graceAlarm)) deadFlag = false;
         if (transition) transitionT++;
 
         // The count is taken first and new entities go to pending. Anything spawned this step is
@@ -535,9 +535,9 @@ public class Game : MonoBehaviour
         // other tests stop it restarting during a clear, a transition, a death or the player's
         // return. Setting deadFlag freezes enemies and makes the player untouchable until the next
         // respawn.
-        if (wave > 0 && !AnyClearable() && alarm5 < 0 && !transition && !redoWave && alarm2 < 0 && deathTimer < 0 && alarm3 < 0 && alarm4 < 0)
+        if (wave > 0 && !AnyClearable() && clearAlarm < 0 && !transition && !redoWave && nextWaveAlarm < 0 && deathTimer < 0 && spawnAlarm < 0 && graceAlarm < 0)
         {
-            alarm5 = 20;
+            clearAlarm = 20;
             deadFlag = true;
         }
 
@@ -769,7 +769,7 @@ public class Game : MonoBehaviour
         playerAlive = true;
         shootCool = 0;
         playerGo.SetActive(true);
-        alarm4 = 30;
+        graceAlarm = 30;
     }
 
     // ==================================================== per-entity behaviour
@@ -1107,9 +1107,9 @@ public class Game : MonoBehaviour
             Flush();
             redoWave = false;
             familyNum = 1;
-            // The player returns 30 steps later; deadFlag stays set until SpawnPlayer's alarm4
+            // The player returns 30 steps later; deadFlag stays set until SpawnPlayer's graceAlarm
             // runs out.
-            alarm3 = 30;
+            spawnAlarm = 30;
         }
         else GameOver();
     }

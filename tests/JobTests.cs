@@ -174,7 +174,7 @@ public class JobTests
         Assert.True(run.Get<bool>("playerAlive"));
 
         // When the last swarmer falls while the player is down, the wave ends once the player is back.
-        run.Set("alarm4", -1);
+        run.Set("graceAlarm", -1);
         run.Set("deadFlag", false);
         run.Add(Kind.Bolt, run.PlayerX, run.PlayerY);
         run.Frames();

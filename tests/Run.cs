@@ -69,7 +69,7 @@ class Run
             Assert.True(i < 60, "no game started");
             Frames();
         }
-        Set("alarm4", -1);
+        Set("graceAlarm", -1);
         Set("deadFlag", true);
     }
 
