@@ -441,10 +441,10 @@ public class Ent
     /// <summary>
     /// These start at -1 rather than 0, so code that reads them must treat -1 as its own value.
     /// </summary>
-    public int a0 = -1;
-    public int a1 = -1;
-    public int a2 = -1;
-    public int a3 = -1;
+    public int alarm0 = -1;
+    public int alarm1 = -1;
+    public int alarm2 = -1;
+    public int alarm3 = -1;
     public bool active = true;
     public int hp = 1;
     public int dying = -1;

@@ -691,27 +691,27 @@ public class Game : MonoBehaviour
             case Kind.Brute:
                 e.sr.sprite = Art.Brute; e.visH = 40; e.spawnAnim = 30; e.hp = 4; break;
             case Kind.Hive:
-                e.sr.sprite = Art.Hive; e.visH = 26; e.a0 = 1; e.a1 = 1; e.a2 = IRange(480, 780); break;
+                e.sr.sprite = Art.Hive; e.visH = 26; e.alarm0 = 1; e.alarm1 = 1; e.alarm2 = IRange(480, 780); break;
             case Kind.Sniper:
-                e.sr.sprite = Art.Sniper; e.visH = 32; e.spawnAnim = 30; e.active = false; e.a0 = 1; e.a1 = IRange(120, 360); break;
+                e.sr.sprite = Art.Sniper; e.visH = 32; e.spawnAnim = 30; e.active = false; e.alarm0 = 1; e.alarm1 = IRange(120, 360); break;
             case Kind.Splitter:
-                e.sr.sprite = Art.Splitter; e.visH = 26; e.a0 = 1; e.a1 = 1; e.a2 = IRange(400, 700); break;
+                e.sr.sprite = Art.Splitter; e.visH = 26; e.alarm0 = 1; e.alarm1 = 1; e.alarm2 = IRange(400, 700); break;
             case Kind.Mini:
-                e.sr.sprite = Art.Mini; e.visH = 36; e.spawnAnim = 24; e.active = false; e.a0 = 1; e.a1 = 1; e.a2 = IRange(120, 360);
+                e.sr.sprite = Art.Mini; e.visH = 36; e.spawnAnim = 24; e.active = false; e.alarm0 = 1; e.alarm1 = 1; e.alarm2 = IRange(120, 360);
                 // A mini split off at or beside a splitter may overlap a wall or land beyond it;
                 // the clamp pulls its box inside the walls.
                 e.x = Mathf.Clamp(e.x, 38, 986); e.y = Mathf.Clamp(e.y, 96, 674);
                 break;
             case Kind.Pylon:
-                e.sr.sprite = Art.Pylons[pylonSprite]; e.visH = 32; e.a0 = 10; e.colorStep = 0; break;
+                e.sr.sprite = Art.Pylons[pylonSprite]; e.visH = 32; e.alarm0 = 10; e.colorStep = 0; break;
             case Kind.Crystal:
-                e.sr.sprite = Art.Crystal; e.visH = 40; e.a0 = 1; break;
+                e.sr.sprite = Art.Crystal; e.visH = 40; e.alarm0 = 1; break;
             case Kind.Bolt:
-                e.sr.sprite = Art.Bolt; e.visH = 20; e.speed = 3; e.a0 = 180; e.a1 = 20; break;
+                e.sr.sprite = Art.Bolt; e.visH = 20; e.speed = 3; e.alarm0 = 180; e.alarm1 = 20; break;
             case Kind.Shell:
-                e.sr.sprite = Art.Shell; e.visH = 18; e.a0 = IRange(180, 240); e.hs = 3; e.vs = 3; break;
+                e.sr.sprite = Art.Shell; e.visH = 18; e.alarm0 = IRange(180, 240); e.hs = 3; e.vs = 3; break;
             case Kind.Marker:
-                e.sr.sprite = Art.Marker; e.visH = 20; e.a0 = 180; break;
+                e.sr.sprite = Art.Marker; e.visH = 20; e.alarm0 = 180; break;
         }
         if (k == Kind.Bolt && playerAlive)
             e.dir = PointDir(x, y, playerX, playerY) + IRange(-22, 22);
@@ -788,8 +788,8 @@ public class Game : MonoBehaviour
             {
                 switch (e.kind)
                 {
-                    case Kind.Swarmer: e.a0 = 1; e.a3 = 1; break;
-                    case Kind.Brute: e.a0 = 1; break;
+                    case Kind.Swarmer: e.alarm0 = 1; e.alarm3 = 1; break;
+                    case Kind.Brute: e.alarm0 = 1; break;
                     case Kind.Sniper: case Kind.Mini: e.active = true; break;
                 }
             }
@@ -801,27 +801,27 @@ public class Game : MonoBehaviour
                 // Swarmer lunges: each interval it aims at the player and runs at speed 4 for 6
                 // steps. s rises by 1 every 45 steps up to 19, shrinking the interval from 20-50
                 // steps to 1-31.
-                if (Dec(ref e.a0))
+                if (Dec(ref e.alarm0))
                 {
-                    e.a0 = IRange(20 - e.s, 50 - e.s);
+                    e.alarm0 = IRange(20 - e.s, 50 - e.s);
                     if (!deadFlag)
                     {
                         if (sawPlayer) { e.dir = PointDir(e.x, e.y, playerX, playerY); e.speed = 4; }
                         else e.speed = 0;
-                        e.a1 = 6;
+                        e.alarm1 = 6;
                     }
                     else e.speed = 0;
                 }
-                if (Dec(ref e.a1)) e.speed = 0;
-                if (Dec(ref e.a3)) { e.a3 = 45; e.s++; if (e.s >= 20) e.s = 19; }
+                if (Dec(ref e.alarm1)) e.speed = 0;
+                if (Dec(ref e.alarm3)) { e.alarm3 = 45; e.s++; if (e.s >= 20) e.s = 19; }
                 Move(e);
                 break;
 
             case Kind.Brute:
             case Kind.Crystal:
-                if (Dec(ref e.a0))
+                if (Dec(ref e.alarm0))
                 {
-                    e.a0 = IRange(Fps, 180);
+                    e.alarm0 = IRange(Fps, 180);
                     e.wdir = Choose(0, 90, 180, 270);
                 }
                 // Looks 2 px ahead and turns round when that spot is in a wall.
@@ -836,15 +836,15 @@ public class Game : MonoBehaviour
 
             case Kind.Hive:
             case Kind.Splitter:
-                if (Dec(ref e.a0)) { e.a0 = IRange(Fps, 240); e.dir = rng.Next(361); }
-                if (Dec(ref e.a1))
+                if (Dec(ref e.alarm0)) { e.alarm0 = IRange(Fps, 240); e.dir = rng.Next(361); }
+                if (Dec(ref e.alarm1))
                 {
-                    e.a1 = IRange(120, 420);
+                    e.alarm1 = IRange(120, 420);
                     // Hives spawn snipers and splitters spawn minis at their own position.
                     if (!deadFlag) Create(e.kind == Kind.Hive ? Kind.Sniper : Kind.Mini, e.x, e.y);
                 }
-                // Hives and splitters expire after a2 steps without scoring.
-                if (Dec(ref e.a2)) { e.dead = true; return; }
+                // Hives and splitters expire after alarm2 steps without scoring.
+                if (Dec(ref e.alarm2)) { e.dead = true; return; }
                 {
                     // Each axis moves separately, so it slides along a wall instead of stopping.
                     float sp = deadFlag ? 0 : 3;
@@ -854,14 +854,14 @@ public class Game : MonoBehaviour
                 break;
 
             case Kind.Sniper:
-                if (Dec(ref e.a0))
+                if (Dec(ref e.alarm0))
                 {
-                    e.a0 = IRange(Fps, 120);
+                    e.alarm0 = IRange(Fps, 120);
                     if (!deadFlag && e.active) { Create(Kind.Bolt, e.x, e.y); Sfx.Play(Sfx.Shoot, 0.5f, 0.6f); }
                 }
-                if (Dec(ref e.a1) && !deadFlag)
+                if (Dec(ref e.alarm1) && !deadFlag)
                 {
-                    e.a1 = IRange(120, 360);
+                    e.alarm1 = IRange(120, 360);
                     Sfx.Play(rng.Next(2) == 0 ? Sfx.Chatter1 : Sfx.Chatter2, R(0.4f, 1.6f), 0.7f);
                 }
                 // Slows to 1 when the gap between its box and the player's is under 96 px.
@@ -872,15 +872,15 @@ public class Game : MonoBehaviour
                 break;
 
             case Kind.Mini:
-                if (Dec(ref e.a0))
+                if (Dec(ref e.alarm0))
                 {
-                    e.a0 = IRange(Fps, 180);
+                    e.alarm0 = IRange(Fps, 180);
                     if (!deadFlag && e.active) Create(Kind.Shell, e.x, e.y);
                 }
-                if (Dec(ref e.a1)) { e.a1 = IRange(20, 120); e.dir = Choose(0, 45, 90, 135, 180, 225, 270, 315); }
-                if (Dec(ref e.a2) && !deadFlag)
+                if (Dec(ref e.alarm1)) { e.alarm1 = IRange(20, 120); e.dir = Choose(0, 45, 90, 135, 180, 225, 270, 315); }
+                if (Dec(ref e.alarm2) && !deadFlag)
                 {
-                    e.a2 = IRange(120, 360);
+                    e.alarm2 = IRange(120, 360);
                     Sfx.Play(rng.Next(2) == 0 ? Sfx.Chatter1 : Sfx.Chatter2, R(0.4f, 1.6f), 0.7f);
                 }
                 e.speed = deadFlag ? 0 : 2;
@@ -895,8 +895,8 @@ public class Game : MonoBehaviour
             case Kind.Bolt:
                 e.life++;
                 // Bolts expire after 180 steps; every 20 steps their speed may rise by 1.
-                if (Dec(ref e.a0)) { e.dead = true; return; }
-                if (Dec(ref e.a1) && !deadFlag) { e.a1 = 20; e.speed += IRange(0, 1); }
+                if (Dec(ref e.alarm0)) { e.dead = true; return; }
+                if (Dec(ref e.alarm1) && !deadFlag) { e.alarm1 = 20; e.speed += IRange(0, 1); }
                 Move(e);
                 break;
 
@@ -911,7 +911,7 @@ public class Game : MonoBehaviour
                     e.hs = Lx(m, d); e.vs = Ly(m, d);
                 }
                 e.life++;
-                if (Dec(ref e.a0)) { e.dead = true; return; }
+                if (Dec(ref e.alarm0)) { e.dead = true; return; }
                 {
                     float hspeed = Mathf.Sqrt(e.hs * e.hs + e.vs * e.vs);
                     // Probes one step ahead on each axis; a hit reverses that axis and adds 1 to
@@ -931,13 +931,13 @@ public class Game : MonoBehaviour
                 break;
 
             case Kind.Pylon:
-                if (Dec(ref e.a0)) { e.a0 = 10; e.colorStep = (e.colorStep + 1) % 3; }
+                if (Dec(ref e.alarm0)) { e.alarm0 = 10; e.colorStep = (e.colorStep + 1) % 3; }
                 // A shot pylon fades over 12 steps, then is removed.
                 if (e.dying > 0) { if ((--e.dying) == 0) { e.dead = true; return; } }
                 break;
 
             case Kind.Marker:
-                if (Dec(ref e.a0)) e.dead = true;
+                if (Dec(ref e.alarm0)) e.dead = true;
                 break;
         }
     }
@@ -1357,7 +1357,7 @@ public class Game : MonoBehaviour
             }
             if (e.kind == Kind.Hive) spin = tick * 3;
             if (e.kind == Kind.Bolt) spin = e.life * 12;
-            if (e.kind == Kind.Marker) col.a = Mathf.Clamp01(e.a0 / 60f);
+            if (e.kind == Kind.Marker) col.a = Mathf.Clamp01(e.alarm0 / 60f);
             if (e.spawnAnim > 0)
             {
                 float prog = 1f - e.spawnAnim / 30f;

@@ -58,8 +58,8 @@ public class RuleTests
             Ent e = run.Add(parent, 200, 200);
             e.spawnAnim = 0;
             e.active = true;
-            if (parent == Kind.Hive || parent == Kind.Splitter) e.a1 = 1;
-            else e.a0 = 1;
+            if (parent == Kind.Hive || parent == Kind.Splitter) e.alarm1 = 1;
+            else e.alarm0 = 1;
             run.Call("EntTick", e);
             run.Call("Flush");
             Assert.Contains(run.Ents, c => c.kind == child && c.x == 200 && c.y == 200);
