@@ -435,8 +435,8 @@ public class Ent
     public int cool;
     public int colorStep;
     public int life;
-    public float hs;
-    public float vs;
+    public float vx;
+    public float vy;
     public float visH;
     /// <summary>
     /// These start at -1 rather than 0, so code that reads them must treat -1 as its own value.

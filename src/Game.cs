@@ -709,7 +709,7 @@ public class Game : MonoBehaviour
             case Kind.Bolt:
                 e.sr.sprite = Art.Bolt; e.visH = 20; e.speed = 3; e.alarm0 = 180; e.alarm1 = 20; break;
             case Kind.Shell:
-                e.sr.sprite = Art.Shell; e.visH = 18; e.alarm0 = IRange(180, 240); e.hs = 3; e.vs = 3; break;
+                e.sr.sprite = Art.Shell; e.visH = 18; e.alarm0 = IRange(180, 240); e.vx = 3; e.vy = 3; break;
             case Kind.Marker:
                 e.sr.sprite = Art.Marker; e.visH = 20; e.alarm0 = 180; break;
         }
@@ -906,28 +906,28 @@ public class Game : MonoBehaviour
                 // (down-right).
                 if (e.life == 0)
                 {
-                    float m = Mathf.Sqrt(e.hs * e.hs + e.vs * e.vs);
+                    float m = Mathf.Sqrt(e.vx * e.vx + e.vy * e.vy);
                     float d = sawPlayer ? PointDir(e.x, e.y, playerX, playerY) + IRange(-45, 45) : 315;
-                    e.hs = Lx(m, d); e.vs = Ly(m, d);
+                    e.vx = Lx(m, d); e.vy = Ly(m, d);
                 }
                 e.life++;
                 if (Dec(ref e.alarm0)) { e.dead = true; return; }
                 {
-                    float hspeed = Mathf.Sqrt(e.hs * e.hs + e.vs * e.vs);
+                    float speed = Mathf.Sqrt(e.vx * e.vx + e.vy * e.vy);
                     // Probes one step ahead on each axis; a hit reverses that axis and adds 1 to
                     // the speed. cool blocks further bounces for 4 steps, so a shell still
                     // touching the wall does not flip straight back.
                     if (e.cool == 0)
                     {
                         Box sb = KindBox(Kind.Shell);
-                        if (TopType(sb.At(e.x, e.y - hspeed)) || BottomType(sb.At(e.x, e.y + hspeed)))
-                        { Grow(e, 1); e.vs = -e.vs; e.cool = 4; }
-                        else if (TopType(sb.At(e.x - hspeed, e.y)) || BottomType(sb.At(e.x + hspeed, e.y)))
-                        { Grow(e, 1); e.hs = -e.hs; e.cool = 4; }
+                        if (TopType(sb.At(e.x, e.y - speed)) || BottomType(sb.At(e.x, e.y + speed)))
+                        { Grow(e, 1); e.vy = -e.vy; e.cool = 4; }
+                        else if (TopType(sb.At(e.x - speed, e.y)) || BottomType(sb.At(e.x + speed, e.y)))
+                        { Grow(e, 1); e.vx = -e.vx; e.cool = 4; }
                     }
                     else e.cool--;
                 }
-                e.x += e.hs; e.y += e.vs;
+                e.x += e.vx; e.y += e.vy;
                 break;
 
             case Kind.Pylon:
@@ -949,11 +949,11 @@ public class Game : MonoBehaviour
     {
         // Keeps the direction and adds add to the length. A stopped shell stays stopped instead of
         // dividing by zero.
-        float len = Mathf.Sqrt(e.hs * e.hs + e.vs * e.vs);
+        float len = Mathf.Sqrt(e.vx * e.vx + e.vy * e.vy);
         if (len < 0.001f) return;
         float scale = (len + add) / len;
-        e.hs *= scale;
-        e.vs *= scale;
+        e.vx *= scale;
+        e.vy *= scale;
     }
 
     static void Move(Ent e)
@@ -1071,7 +1071,7 @@ public class Game : MonoBehaviour
         foreach (Ent e in ents)
         {
             if (e.kind == Kind.Bolt) e.speed = 0;
-            else if (e.kind == Kind.Shell) { e.hs = 0; e.vs = 0; }
+            else if (e.kind == Kind.Shell) { e.vx = 0; e.vy = 0; }
         }
         Burst(dieX, dieY, new Color(0.3f, 0.9f, 1f), 40, 2f, 6f, 40, 90);
         Burst(dieX, dieY, Color.white, 24, 1f, 4f, 30, 70);

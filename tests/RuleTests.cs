@@ -72,10 +72,10 @@ public class RuleTests
         var run = new Run();
         Ent shell = run.Add(Kind.Shell, 27, 300);
         shell.life = 1;
-        shell.hs = -3;
-        shell.vs = 0;
+        shell.vx = -3;
+        shell.vy = 0;
         run.Call("EntTick", shell);
-        Assert.Equal((4f, 0f, 4), (shell.hs, shell.vs, shell.cool));
+        Assert.Equal((4f, 0f, 4), (shell.vx, shell.vy, shell.cool));
     }
 
     [Fact]
