@@ -429,7 +429,7 @@ public class Ent
     public float dir;
     public int spawnAnim;
     public bool dead;
-    public int s;
+    public int haste;
     public int wdir;
     public int flash;
     public int cool;

@@ -799,11 +799,11 @@ public class Game : MonoBehaviour
         {
             case Kind.Swarmer:
                 // Swarmer lunges: each interval it aims at the player and runs at speed 4 for 6
-                // steps. s rises by 1 every 45 steps up to 19, shrinking the interval from 20-50
+                // steps. haste rises by 1 every 45 steps up to 19, shrinking the interval from 20-50
                 // steps to 1-31.
                 if (Dec(ref e.alarm0))
                 {
-                    e.alarm0 = IRange(20 - e.s, 50 - e.s);
+                    e.alarm0 = IRange(20 - e.haste, 50 - e.haste);
                     if (!deadFlag)
                     {
                         if (sawPlayer) { e.dir = PointDir(e.x, e.y, playerX, playerY); e.speed = 4; }
@@ -813,7 +813,7 @@ public class Game : MonoBehaviour
                     else e.speed = 0;
                 }
                 if (Dec(ref e.alarm1)) e.speed = 0;
-                if (Dec(ref e.alarm3)) { e.alarm3 = 45; e.s++; if (e.s >= 20) e.s = 19; }
+                if (Dec(ref e.alarm3)) { e.alarm3 = 45; e.haste++; if (e.haste >= 20) e.haste = 19; }
                 Move(e);
                 break;
 
