@@ -920,9 +920,9 @@ public class Game : MonoBehaviour
                     if (e.cool == 0)
                     {
                         Box sb = KindBox(Kind.Shell);
-                        if (TopType(sb.At(e.x, e.y - speed)) || BottomType(sb.At(e.x, e.y + speed)))
+                        if (TopOrLeftWall(sb.At(e.x, e.y - speed)) || BottomOrRightWall(sb.At(e.x, e.y + speed)))
                         { Grow(e, 1); e.vy = -e.vy; e.cool = 4; }
-                        else if (TopType(sb.At(e.x - speed, e.y)) || BottomType(sb.At(e.x + speed, e.y)))
+                        else if (TopOrLeftWall(sb.At(e.x - speed, e.y)) || BottomOrRightWall(sb.At(e.x + speed, e.y)))
                         { Grow(e, 1); e.vx = -e.vx; e.cool = 4; }
                     }
                     else e.cool--;
@@ -942,8 +942,8 @@ public class Game : MonoBehaviour
         }
     }
 
-    static bool TopType(Box b) => b.Hits(WallTop) || b.Hits(WallLeft);
-    static bool BottomType(Box b) => b.Hits(WallBottom) || b.Hits(WallRight);
+    static bool TopOrLeftWall(Box b) => b.Hits(WallTop) || b.Hits(WallLeft);
+    static bool BottomOrRightWall(Box b) => b.Hits(WallBottom) || b.Hits(WallRight);
 
     static void Grow(Ent e, float add)
     {
