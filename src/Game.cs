@@ -90,7 +90,7 @@ public class Game : MonoBehaviour
     /// </summary>
     static readonly int[] BorderColors = { 0xC0C0C0, 0xFF, 0xFF0000, 0x800080, 0x40A0FF, 0xFFFF };
     static readonly int[] ScoreColors = { 0xC0C0C0, 0xFF, 0xFF0000, 0x800080, 0x40A0FF, 0xFFFF, 0xFF00 };
-    static readonly int[] WaveColors1 = { 0xFF, 0xFF0000, 0x800080, 0xFFFF, 0xFF00 };
+    static readonly int[] WaveColors = { 0xFF, 0xFF0000, 0x800080, 0xFFFF, 0xFF00 };
     static readonly int[] BulletColors = { 0xFFFFFF, 0xFFFF, 0x40A0FF, 0xFF, 0xFF00FF, 0xFFFF00, 0xFF00 };
     static readonly int[] PopupColors = { 0xFF, 0xFFFF, 0xFF0000, 0x800080, 0xFFFF00 };
     static readonly int[] PylonTint = { 0x800080, 0xFF00 };
@@ -590,8 +590,8 @@ public class Game : MonoBehaviour
         bulletCol++;
         if (bulletCol > 6) bulletCol = 0;
         scoreColor = Choose(ScoreColors);
-        waveColor1 = Choose(WaveColors1);
-        waveColor2 = Choose(WaveColors1);
+        waveColor1 = Choose(WaveColors);
+        waveColor2 = Choose(WaveColors);
         colorAlarm = 15;
     }
 
