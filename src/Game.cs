@@ -60,8 +60,8 @@ public class Game : MonoBehaviour
     private int points;
     private int wave;
     private int extraLives;
-    private int livesScore;
-    private int familyNum;
+    private int extraLifeNum;
+    private int crystalNum;
 
     // colours / pylon
     private int bulletCol;
@@ -434,8 +434,8 @@ public class Game : MonoBehaviour
         points = 0;
         wave = 0;
         extraLives = StartExtraLives;
-        livesScore = 1;
-        familyNum = 1;
+        extraLifeNum = 1;
+        crystalNum = 1;
         paused = false;
         deadFlag = true;
         transition = false;
@@ -541,13 +541,13 @@ public class Game : MonoBehaviour
             deadFlag = true;
         }
 
-        // livesScore is the next multiple of ExtraLifeEvery still owed: 25000 first, then 50000.
+        // extraLifeNum is the next multiple of ExtraLifeEvery still owed: 25000 first, then 50000.
         // Only one life is given per step, so a jump past two thresholds pays the second on the
         // next step.
-        if (points >= livesScore * ExtraLifeEvery)
+        if (points >= extraLifeNum * ExtraLifeEvery)
         {
             extraLives++;
-            livesScore++;
+            extraLifeNum++;
             extraLifeFlash = 90;
             Sfx.Play(Sfx.ExtraLife, 1f, 1f);
         }
@@ -641,7 +641,7 @@ public class Game : MonoBehaviour
         Flush();
         PickWaveLook();
         // The crystal bonus restarts at 1000 each wave.
-        familyNum = 1;
+        crystalNum = 1;
     }
 
     void SpawnN(Kind k, int n)
@@ -1106,7 +1106,7 @@ public class Game : MonoBehaviour
             }
             Flush();
             redoWave = false;
-            familyNum = 1;
+            crystalNum = 1;
             // The player returns 30 steps later; deadFlag stays set until SpawnPlayer's graceAlarm
             // runs out.
             spawnAlarm = 30;
@@ -1195,9 +1195,9 @@ public class Game : MonoBehaviour
             if (playerAlive && PlayerBox.At(playerX, playerY).Hits(cb))
             {
                 c.dead = true;
-                int val = familyNum * 1000;
+                int val = crystalNum * 1000;
                 points += val;
-                familyNum++;
+                crystalNum++;
                 AddPopup(val, c.x, c.y - 32);
                 Sfx.Play(Sfx.Crystal, 1f, 1f);
                 continue;
