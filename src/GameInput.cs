@@ -56,15 +56,15 @@ public static class GameInput
 
     static Vector2 JoyRight(Joystick js)
     {
-        bool ofx, ofy;
-        float x = Axis(js, "z", out ofx);
-        float y = Axis(js, "rz", out ofy);
+        bool foundX, foundY;
+        float x = Axis(js, "z", out foundX);
+        float y = Axis(js, "rz", out foundY);
         // Y is negated so that up on the stick gives a positive value. The z/rz pair wins over
         // rx/ry, and a pair is used only when both of its axes exist.
-        if (ofx && ofy) return new Vector2(x, -y);
-        x = Axis(js, "rx", out ofx);
-        y = Axis(js, "ry", out ofy);
-        if (ofx && ofy) return new Vector2(x, -y);
+        if (foundX && foundY) return new Vector2(x, -y);
+        x = Axis(js, "rx", out foundX);
+        y = Axis(js, "ry", out foundY);
+        if (foundX && foundY) return new Vector2(x, -y);
         return Vector2.zero;
     }
 
